@@ -10,7 +10,7 @@ namespace DialogueEditor.Editors
 {
     public class ConversationLoader
     {
-        public string ModDialoguesPath => Path.Combine(TaleWorlds.ModuleManager.ModuleHelper.GetModuleFullPath("DialogueEditor"), "Dialogues");
+        public string ModDialoguesPath => Path.Combine(DialogueEditor.Helpers.ModHelper.GetCurrentModulePath(), "Dialogues");
         public List<CustomConversation> LoadedConversations { get; private set; }
 
         public void LoadConversations()

@@ -344,7 +344,7 @@ namespace DialogueEditor.Conditions
                     InformationManager.DisplayMessage(new InformationMessage(new TextObject("{=DE_no_clan}玩家没有氏族！").ToString(), Colors.Red));
                     return;
                 }
-                ChangeClanInfluenceAction.Apply(Clan.PlayerClan, renownChange);
+                Clan.PlayerClan.AddRenown(renownChange);
                 InformationManager.DisplayMessage(new InformationMessage(new TextObject("{=DE_renown_changed}氏族声望变化：{AMOUNT}")
                     .SetTextVariable("AMOUNT", renownChange).ToString(), Colors.Green));
             };
