@@ -76,7 +76,7 @@ namespace Launcher
                 if (!RunCommand(line)) Answer(line);
                 if (InConversation && InformationManager.ActiveInquiry == null && _playerOptions == null) Advance();
             }
-            catch (Exception e) when (e is InvalidOperationException or FormatException or ArgumentException or KeyNotFoundException)
+            catch (Exception e) when (e is InvalidOperationException or FormatException or ArgumentException or KeyNotFoundException or IndexOutOfRangeException)
             {
                 _out.WriteLine($"无效输入：{e.Message}");
             }

@@ -64,9 +64,8 @@ namespace TaleWorlds.CampaignSystem
 
     public class SaveHandler
     {
-        public int AutoSaveCount { get; private set; }
-
-        public void SignalAutoSave() => AutoSaveCount++;
+        // 替身不存档
+        public void SignalAutoSave() { }
     }
 
     public interface IDataStore
@@ -146,7 +145,7 @@ namespace TaleWorlds.CampaignSystem
 
     public enum Occupation
     {
-        NotAssigned, Wanderer, Lord, Merchant, Artisan, Soldier, Bandit
+        NotAssigned, Wanderer, Lord, Merchant, Artisan
     }
 
     public interface IFaction
@@ -184,7 +183,7 @@ namespace TaleWorlds.CampaignSystem
             StringId = stringId;
             Name = name;
             CharacterObject = new CharacterObject { StringId = stringId, Name = name, HeroObject = this };
-            HeroDeveloper = new HeroDeveloper(this);
+            HeroDeveloper = new HeroDeveloper();
         }
 
         public static Hero MainHero => Campaign.Current.MainHero;
@@ -231,8 +230,6 @@ namespace TaleWorlds.CampaignSystem
         public void SetSkillValue(SkillObject skill, int value) => _skills[skill] = value;
 
         public void AddSkillXp(SkillObject skill, float xpAmount) => HeroDeveloper.AddSkillXp(skill, xpAmount);
-
-        public override string ToString() => Name.ToString();
     }
 
     public class Clan : MBObjectBase, IFaction
@@ -299,8 +296,5 @@ namespace TaleWorlds.CampaignSystem
         // 一年中的第几天，从 1 开始
         public int GetDayOfYear => (int)(Days % DaysInYear) + 1;
         public Seasons GetSeasonOfYear => (Seasons)((GetDayOfYear - 1) / DaysInSeason);
-        public int GetHourOfDay => (int)(_hours % 24);
-
-        public override string ToString() => $"{GetYear} 年第 {GetDayOfYear} 天 {GetHourOfDay} 时（{GetSeasonOfYear}）";
     }
 }

@@ -44,7 +44,7 @@ namespace TaleWorlds.CampaignSystem.GameMenus
     {
         public enum LeaveType
         {
-            Default, Submenu, Conversation, Leave, Continue, Wait
+            Default, Submenu, Conversation, Leave
         }
 
         public delegate bool OnConditionDelegate(MenuCallbackArgs args);
@@ -57,14 +57,12 @@ namespace TaleWorlds.CampaignSystem.GameMenus
             Text = text;
             Condition = condition;
             Consequence = consequence;
-            IsLeave = isLeave;
         }
 
         public string Id { get; }
         public string Text { get; }
         public OnConditionDelegate Condition { get; }
         public OnConsequenceDelegate Consequence { get; }
-        public bool IsLeave { get; }
     }
 }
 
@@ -163,10 +161,6 @@ namespace TaleWorlds.CampaignSystem.CharacterDevelopment
     public class HeroDeveloper
     {
         private readonly Dictionary<SkillObject, float> _skillXp = new();
-
-        public HeroDeveloper(Hero hero) => Hero = hero;
-
-        public Hero Hero { get; }
         public int UnspentAttributePoints { get; set; }
         public int UnspentFocusPoints { get; set; }
         public HashSet<PerkObject> Perks { get; } = new();
@@ -326,7 +320,7 @@ namespace TaleWorlds.CampaignSystem.Party
 
     public enum PartyScreenMode
     {
-        Normal, Loot, Ransom, PrisonerManage, TroopsManage, QuestTroopManage
+        Normal, TroopsManage
     }
 
     public delegate bool IsTroopTransferableDelegate(CharacterObject character, PartyScreenLogic.TroopType type, PartyScreenLogic.PartyRosterSide side, PartyBase leftOwnerParty);
@@ -381,17 +375,17 @@ namespace TaleWorlds.CampaignSystem.Party
     {
         public enum TransferState
         {
-            NotTransferable, Transferable, TransferableWithTrade
+            NotTransferable, Transferable
         }
 
         public enum TroopType
         {
-            Member, Prisoner, None
+            Member, Prisoner
         }
 
-        public enum PartyRosterSide : byte
+        public enum PartyRosterSide
         {
-            None = 99, Left = 0, Right = 1
+            Left, Right
         }
 
         public PartyScreenLogicInitializationData Data { get; private set; }
@@ -421,12 +415,14 @@ namespace TaleWorlds.CampaignSystem.Party
 
     public class PartyScreenManager
     {
+        // 两个字段由 mod 以反射设置
+#pragma warning disable CS0169, CS0649
         private PartyScreenLogic _partyScreenLogic;
         private PartyScreenMode _currentMode;
+#pragma warning restore CS0169, CS0649
 
         public static PartyScreenManager Instance { get; } = new();
         public static PartyScreenLogic PartyScreenLogic => Instance._partyScreenLogic;
-        public PartyScreenMode CurrentMode => _currentMode;
     }
 }
 

@@ -54,22 +54,19 @@ namespace TaleWorlds.Core
 
     public class CharacterCode
     {
-        public string Code { get; private set; }
-
-        public static CharacterCode CreateFrom(BasicCharacterObject character) => new() { Code = character.StringId };
+        public static CharacterCode CreateFrom(BasicCharacterObject character) => new();
     }
 
     public class Banner
     {
     }
 
+    // 图像只供游戏界面渲染，替身不显示图像
     public class ImageIdentifier
     {
-        public ImageIdentifier(ItemObject item) => Id = item.StringId;
-        public ImageIdentifier(CharacterCode characterCode) => Id = characterCode.Code;
-        public ImageIdentifier(Banner banner) => Id = "banner";
-
-        public string Id { get; }
+        public ImageIdentifier(ItemObject item) { }
+        public ImageIdentifier(CharacterCode characterCode) { }
+        public ImageIdentifier(Banner banner) { }
     }
 
     public class WeaponComponentData
@@ -154,12 +151,10 @@ namespace TaleWorlds.Core
         {
             Identifier = identifier;
             Title = title;
-            ImageIdentifier = imageIdentifier;
         }
 
         public object Identifier { get; }
         public string Title { get; }
-        public ImageIdentifier ImageIdentifier { get; }
     }
 
     public class MultiSelectionInquiryData

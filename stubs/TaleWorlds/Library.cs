@@ -23,8 +23,6 @@ namespace TaleWorlds.Library
 
     public class MBList<T> : MBReadOnlyList<T>
     {
-        public MBList() { }
-        public MBList(IEnumerable<T> items) : base(items) { }
     }
 
     public readonly record struct Color(float Red, float Green, float Blue);

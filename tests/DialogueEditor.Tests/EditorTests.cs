@@ -82,15 +82,18 @@ namespace DialogueEditor.Tests
         }
 
         [Theory]
-        [InlineData("最低年龄", "abc", "值必须为整数！")]
-        [InlineData("一年中的第几天", "85", "一年中的天数必须在1到84之间！")]
-        [InlineData("最低财富", "", "条件值不能为空！")]
-        public void TypedConditionValuesAreChecked(string condition, string value, string message)
+        [InlineData("设置条件", "最低年龄", "abc", "值必须为整数！")]
+        [InlineData("设置条件", "一年中的第几天", "85", "一年中的天数必须在1到84之间！")]
+        [InlineData("设置条件", "最低财富", "", "条件值不能为空！")]
+        [InlineData("设置后果", "玩家给予NPC金币", "-5", "金币数量必须为正数！")]
+        [InlineData("设置后果", "调整好感度", "很多", "请输入有效的数字！")]
+        [InlineData("设置后果", "增加专精点", "0", "点数必须为正整数！")]
+        public void TypedValuesAreChecked(string editor, string type, string value, string message)
         {
             using var game = NewConversation("你好");
-            game.Pick("设置条件");
+            game.Pick(editor);
             game.Pick("你好（玩家对话）");
-            game.Pick(condition);
+            game.Pick(type);
 
             Assert.Contains(message, game.Type(value));
         }
@@ -128,20 +131,6 @@ namespace DialogueEditor.Tests
                 "AddAttributePoint=2", "KillFactionLord=sturgia", "KillLord=lord_marcus", "MakeLordNoble=empire:sturgia",
                 "TransferSettlementsBulk=Village:clan_mercenaries", "JoinPlayerClan=lady_sora", "MakeLordLeader=lady_ira", "ChangeRelation=-5"
             }, game.Saved("Consequence"));
-        }
-
-        [Theory]
-        [InlineData("玩家给予NPC金币", "-5", "金币数量必须为正数！")]
-        [InlineData("调整好感度", "很多", "请输入有效的数字！")]
-        [InlineData("增加专精点", "0", "点数必须为正整数！")]
-        public void TypedConsequenceValuesAreChecked(string consequence, string value, string message)
-        {
-            using var game = NewConversation("你好");
-            game.Pick("设置后果");
-            game.Pick("你好（玩家对话）");
-            game.Pick(consequence);
-
-            Assert.Contains(message, game.Type(value));
         }
 
         [Fact]
