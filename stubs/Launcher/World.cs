@@ -1,6 +1,6 @@
 // 骑马与砍杀2：霸主（Mount & Blade II: Bannerlord）游戏程序的替身：启动器的小型战役世界。
-using System.Linq;
 using TaleWorlds.CampaignSystem;
+using TaleWorlds.CampaignSystem.Actions;
 using TaleWorlds.CampaignSystem.CharacterDevelopment;
 using TaleWorlds.CampaignSystem.Encounters;
 using TaleWorlds.CampaignSystem.Party;
@@ -89,7 +89,7 @@ namespace Launcher
             var lucon = Hero("lord_lucon", "卢孔", false, 62, lucons, Occupation.Lord, 20000);
             lucons.SetLeader(lucon);
             var ira = Hero("lady_ira", "艾拉", true, 55, lucons, Occupation.Lord, 3000);
-            Marry(lucon, ira);
+            MarriageAction.Apply(lucon, ira);
             ira.GovernorOf = town;
             var marcus = Hero("lord_marcus", "马库斯", false, 24, lucons, Occupation.Lord, 1500);
             marcus.HitPoints = 40;
@@ -113,7 +113,7 @@ namespace Launcher
             var raganvad = Hero("lord_raganvad", "拉甘瓦德", false, 45, raganvads, Occupation.Lord, 12000);
             raganvads.SetLeader(raganvad);
             var svana = Hero("lady_svana", "斯瓦娜", true, 40, raganvads, Occupation.Lord, 500);
-            Marry(raganvad, svana);
+            MarriageAction.Apply(raganvad, svana);
             svana.IsPregnant = true;
             var olek = Hero("lord_olek", "奥列克", false, 33, raganvads, Occupation.Lord, 700);
             Hero("lord_yaroslav", "雅罗斯拉夫", false, 70, raganvads, Occupation.Lord, 0).IsAlive = false;
@@ -160,12 +160,6 @@ namespace Launcher
                 party.AddElementToMemberRoster(leader.CharacterObject, 1);
                 foreach (var (troop, count) in troops) party.AddElementToMemberRoster(objects.GetObject<CharacterObject>(troop), count);
                 return party;
-            }
-
-            static void Marry(Hero a, Hero b)
-            {
-                a.Spouse = b;
-                b.Spouse = a;
             }
         }
     }

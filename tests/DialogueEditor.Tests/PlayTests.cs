@@ -119,13 +119,14 @@ namespace DialogueEditor.Tests
             Assert.Equal((5100, 7900), (player.Gold, sora.Gold));
             Assert.Equal(1, party.ItemRoster.Single(i => i.EquipmentElement.Item.StringId == "spear").Amount);
             Assert.Contains("一言为定", game.Messages);
-            Assert.Contains("魅力 40（经验 500）", game.Type("hero main_hero"));
+            string shown = game.Type("hero main_hero");
+            Assert.Contains("魅力 40（经验 500）", shown);
             Assert.Equal(Settlement.Find("town_sturgia").GatePosition, party.Position2D);
             Assert.Equal((sora, player), (player.Spouse, sora.Spouse));
             Assert.Equal((2, 3), (player.HeroDeveloper.UnspentAttributePoints, player.HeroDeveloper.UnspentFocusPoints));
             Assert.Equal((200f, 20f), (player.Clan.Renown, player.Clan.Influence));
             Assert.Equal((5, 15), (party.MemberRoster.GetTroopCount(Troop("empire_infantry")), party.MemberRoster.GetTroopCount(Troop("empire_recruit"))));
-            Assert.Contains("鉴定师", game.Type("hero main_hero"));
+            Assert.Contains("鉴定师", shown);
         }
 
         [Fact]
