@@ -183,13 +183,17 @@ namespace DialogueEditor.Tests
         [Fact]
         public void EditingALineChangesItsTextConditionsConsequencesAndLink()
         {
-            using var game = NewConversation("你好");
+            using var game = NewConversation("你好", "NPC:欢迎");
             game.Pick("编辑对话");
             game.Pick("你好（玩家对话）");
-            game.Pick("编辑对话内容"); game.Type("您好");
+            Assert.Contains("== 输入：编辑玩家对话内容 ==", game.Pick("编辑对话内容")); game.Type("您好");
             game.Pick("编辑条件"); game.Pick("是否为白天"); game.Pick("白天"); game.Pick("完成设置");
             game.Pick("编辑后果"); game.Pick("自定义消息"); game.Type("谢谢"); game.Pick("完成设置");
             game.Pick("完成编辑");
+            game.Pick("编辑对话");
+            game.Pick("欢迎（NPC回复）");
+            Assert.Contains("== 输入：编辑NPC回复内容 ==", game.Pick("编辑对话内容")); game.Type("欢迎光临");
+            game.Pick("编辑连接"); game.Pick("结束对话（关闭窗口）"); game.Type("cancel");
             game.Pick("编辑对话");
             game.Pick("您好（玩家对话）");
             game.Pick("编辑连接"); game.Pick("结束对话（关闭窗口）");
@@ -197,9 +201,10 @@ namespace DialogueEditor.Tests
 
             string xml = File.ReadAllText(Directory.GetFiles(game.Dialogues).Single());
             Assert.Contains("<Text>您好</Text>", xml);
+            Assert.Contains("<Text>欢迎光临</Text>", xml);
             Assert.Contains("endType=\"close_window\"", xml);
-            Assert.Equal(new[] { "IsDayTime=true" }, game.Saved("Condition"));
-            Assert.Equal(new[] { "None=", "CustomMessage=谢谢" }, game.Saved("Consequence"));
+            Assert.Equal(new[] { "IsDayTime=true", "None=" }, game.Saved("Condition"));
+            Assert.Equal(new[] { "None=", "CustomMessage=谢谢", "None=" }, game.Saved("Consequence"));
         }
 
         [Fact]

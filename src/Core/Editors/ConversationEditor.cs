@@ -392,7 +392,7 @@ namespace DialogueEditor.Editors
         {
             var lineType = selectedLine.Id.StartsWith("npc_") ? "NPC回复" : "玩家对话";
             ShowTextInquiry(
-                new TextObject("{=DE_edit_text}编辑{LineType}内容").ToString(),
+                new TextObject("{=DE_edit_text}编辑{LineType}内容").SetTextVariable("LineType", lineType).ToString(),
                 new TextObject("{=DE_current_text}当前内容：{TEXT}").SetTextVariable("TEXT", selectedLine.Text).ToString(),
                 text =>
                 {
