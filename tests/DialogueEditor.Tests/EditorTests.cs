@@ -81,21 +81,30 @@ namespace DialogueEditor.Tests
             }, game.Saved("Condition"));
         }
 
+        // 输入被拒后回到类型菜单，可继续设置
         [Theory]
         [InlineData("设置条件", "最低年龄", "abc", "值必须为整数！")]
         [InlineData("设置条件", "一年中的第几天", "85", "一年中的天数必须在1到84之间！")]
         [InlineData("设置条件", "最低财富", "", "条件值不能为空！")]
+        [InlineData("设置条件", "NPC特质等级>勇气", "3", "特质等级必须在-2到2之间！")]
+        [InlineData("设置条件", "NPC技能等级>领袖", "331", "技能等级必须在0到330之间！")]
+        [InlineData("设置条件", "距离特定定居点距离>泰瑞城", "-1", "距离必须为非负数！")]
         [InlineData("设置后果", "玩家给予NPC金币", "-5", "金币数量必须为正数！")]
         [InlineData("设置后果", "调整好感度", "很多", "请输入有效的数字！")]
         [InlineData("设置后果", "增加专精点", "0", "点数必须为正整数！")]
-        public void TypedValuesAreChecked(string editor, string type, string value, string message)
+        [InlineData("设置后果", "增加技能经验>魅力", "0", "经验值必须为正数！")]
+        [InlineData("设置后果", "赠送高价值物品", "0", "物品价值必须为正数！")]
+        [InlineData("设置后果", "自定义消息", "", "后果值不能为空！")]
+        public void TypedValuesAreCheckedAndTheTypeMenuComesBack(string editor, string picks, string value, string message)
         {
             using var game = NewConversation("你好");
             game.Pick(editor);
             game.Pick("你好（玩家对话）");
-            game.Pick(type);
+            foreach (var pick in picks.Split('>')) game.Pick(pick);
 
-            Assert.Contains(message, game.Type(value));
+            string output = game.Type(value);
+            Assert.Contains(message, output);
+            Assert.Contains(editor == "设置条件" ? "== 选择：选择条件类型 ==" : "== 选择：选择后果类型 ==", output);
         }
 
         [Fact]
@@ -285,7 +294,7 @@ namespace DialogueEditor.Tests
         }
 
         [Fact]
-        public void ExportingWritesAModOfItsOwnAndRefusesAnEmptyName()
+        public void ExportingWritesAModOfItsOwnAndRefusesAnEmptyNameOrAModItDidNotMake()
         {
             using var game = new GameSession();
             game.WriteConversation("conv_a", "normal", "P|甲||None|close_window");
@@ -300,6 +309,14 @@ namespace DialogueEditor.Tests
             Assert.True(File.Exists(Path.Combine(mod, "bin", "Win64_Shipping_Client", "DialogueEditor.dll")));
             Assert.True(File.Exists(Path.Combine(mod, "Dialogues", "conv_a.xml")));
             Assert.Contains("<Id value=\"MyDialogueMod\" />", File.ReadAllText(Path.Combine(mod, "SubModule.xml")));
+
+            // 再次导出覆盖自己导出的模组；与编辑器自身同名则拒绝，编辑器不被删除
+            game.Pick("导出为 Mod");
+            Assert.Contains("模组已成功导出", game.Type("MyDialogueMod"));
+            game.Pick("导出为 Mod");
+            Assert.Contains("[红] 文件操作失败：已有同名模组 DialogueEditor，它不是由对话编辑器导出的，不会被覆盖。", game.Type("DialogueEditor"));
+            Assert.True(File.Exists(Path.Combine(game.Dialogues, "conv_a.xml")));
+            Assert.True(File.Exists(Path.Combine(game.Folder, "Modules", "DialogueEditor", "bin", "Win64_Shipping_Client", "DialogueEditor.dll")));
         }
     }
 }

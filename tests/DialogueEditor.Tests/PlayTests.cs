@@ -161,6 +161,11 @@ namespace DialogueEditor.Tests
             Assert.Contains(Game.Current.ObjectManager.GetObject<ItemObject>("war_horse"),
                 GameSession.Hero("lord_lucon").PartyBelongedTo.ItemRoster.Select(i => i.EquipmentElement.Item));
             Assert.False(game.Launcher.InConversation);
+
+            // 没有部队的英雄收不下物品，物品留在玩家背包
+            game.Type("talk merchant_tarvos", "1");
+            Assert.Contains("塔沃斯 没有可以收下物品的部队！", game.Pick("锁子甲 (6000 第纳尔)"));
+            Assert.Contains("锁子甲", game.Type("party"));
         }
 
         [Fact]

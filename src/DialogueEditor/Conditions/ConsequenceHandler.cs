@@ -286,9 +286,15 @@ namespace DialogueEditor.Conditions
                                 InformationManager.DisplayMessage(new InformationMessage(new TextObject("{=DE_no_item_selected}未选择任何物品！").ToString(), Colors.Red));
                                 return;
                             }
-                            inventory.AddToCounts(item, -1);
                             PartyBase heroParty = Hero.OneToOneConversationHero.PartyBelongedTo?.Party ?? Hero.OneToOneConversationHero.Clan?.Leader.PartyBelongedTo?.Party;
-                            heroParty?.ItemRoster.AddToCounts(item, 1);
+                            if (heroParty == null)
+                            {
+                                InformationManager.DisplayMessage(new InformationMessage(new TextObject("{=DE_no_party_for_item}{HERO} 没有可以收下物品的部队！")
+                                    .SetTextVariable("HERO", Hero.OneToOneConversationHero.Name).ToString(), Colors.Red));
+                                return;
+                            }
+                            inventory.AddToCounts(item, -1);
+                            heroParty.ItemRoster.AddToCounts(item, 1);
                             InformationManager.DisplayMessage(new InformationMessage(new TextObject("{=DE_item_gifted}已将 {ITEM} 赠送给 {HERO}！")
                                 .SetTextVariable("ITEM", item.Name).SetTextVariable("HERO", Hero.OneToOneConversationHero.Name).ToString(), Colors.Green));
                         },

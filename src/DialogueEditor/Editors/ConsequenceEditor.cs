@@ -190,6 +190,7 @@ namespace DialogueEditor.Editors
                                         if (!int.TryParse(expValue, out int exp) || exp <= 0)
                                         {
                                             InformationManager.DisplayMessage(new InformationMessage(new TextObject("{=DE_invalid_exp}经验值必须为正数！").ToString(), Colors.Red));
+                                            ShowConsequenceTypeMenu(onComplete);
                                             return;
                                         }
                                         AddConsequence(consequenceType, $"{skillId}:{expValue}");
@@ -369,6 +370,7 @@ namespace DialogueEditor.Editors
                             if (!int.TryParse(value, out int count) || count <= 0)
                             {
                                 InformationManager.DisplayMessage(new InformationMessage(new TextObject("{=DE_invalid_points}点数必须为正整数！").ToString(), Colors.Red));
+                                ShowConsequenceTypeMenu(onComplete);
                                 return;
                             }
                             AddConsequence(consequenceType, count.ToString());
@@ -682,6 +684,7 @@ namespace DialogueEditor.Editors
                             if (string.IsNullOrWhiteSpace(value))
                             {
                                 InformationManager.DisplayMessage(new InformationMessage(new TextObject("{=DE_empty_consequence}后果值不能为空！").ToString(), Colors.Red));
+                                ShowConsequenceTypeMenu(onComplete);
                                 return;
                             }
                             // 验证数字类型的后果
@@ -690,6 +693,7 @@ namespace DialogueEditor.Editors
                                 if (!int.TryParse(value, out int pp))
                                 {
                                     InformationManager.DisplayMessage(new InformationMessage(new TextObject("{=DE_invalid_number}请输入有效的数字！").ToString(), Colors.Red));
+                                    ShowConsequenceTypeMenu(onComplete);
                                     return;
                                 }
                             }
@@ -698,6 +702,7 @@ namespace DialogueEditor.Editors
                                 if (!int.TryParse(value, out int gold) || gold <= 0)
                                 {
                                     InformationManager.DisplayMessage(new InformationMessage(new TextObject("{=DE_invalid_gold}金币数量必须为正数！").ToString(), Colors.Red));
+                                    ShowConsequenceTypeMenu(onComplete);
                                     return;
                                 }
                             }
@@ -706,6 +711,7 @@ namespace DialogueEditor.Editors
                                 if (!int.TryParse(value, out int price) || price <= 0)
                                 {
                                     InformationManager.DisplayMessage(new InformationMessage(new TextObject("{=DE_invalid_value}物品价值必须为正数！").ToString(), Colors.Red));
+                                    ShowConsequenceTypeMenu(onComplete);
                                     return;
                                 }
                             }

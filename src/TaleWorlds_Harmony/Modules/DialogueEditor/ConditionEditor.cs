@@ -864,6 +864,7 @@ namespace DialogueEditor.Editors
                                         InformationManager.DisplayMessage(new InformationMessage(
                                             new TextObject("{=DE_invalid_trait_level}特质等级必须在-2到2之间！").ToString(),
                                             Colors.Red));
+                                        ShowConditionTypeMenu(onComplete);
                                         return;
                                     }
                                     string conditionValue = $"{trait}:{value}";
@@ -943,6 +944,7 @@ namespace DialogueEditor.Editors
                                         InformationManager.DisplayMessage(new InformationMessage(
                                             new TextObject("{=DE_invalid_skill_level}技能等级必须在0到330之间！").ToString(),
                                             Colors.Red));
+                                        ShowConditionTypeMenu(onComplete);
                                         return;
                                     }
                                     string conditionValue = $"{skill}:{value}";
@@ -1094,6 +1096,7 @@ namespace DialogueEditor.Editors
                                         InformationManager.DisplayMessage(new InformationMessage(
                                             new TextObject("{=DE_invalid_distance}距离必须为非负数！").ToString(),
                                             Colors.Red));
+                                        ShowConditionTypeMenu(onComplete);
                                         return;
                                     }
                                     string value = $"{settlementId}:{distanceValue}";
@@ -1380,6 +1383,7 @@ namespace DialogueEditor.Editors
                             InformationManager.DisplayMessage(new InformationMessage(
                                 new TextObject("{=DE_empty_condition}条件值不能为空！").ToString(),
                                 Colors.Red));
+                            ShowConditionTypeMenu(onComplete);
                             return;
                         }
                         if (IsNumericCondition(conditionType))
@@ -1389,6 +1393,7 @@ namespace DialogueEditor.Editors
                                 InformationManager.DisplayMessage(new InformationMessage(
                                     new TextObject("{=DE_invalid_number}值必须为整数！").ToString(),
                                     Colors.Red));
+                                ShowConditionTypeMenu(onComplete);
                                 return;
                             }
                             if (conditionType == "DayOfYear" && (intValue < 1 || intValue > 84))
@@ -1396,6 +1401,7 @@ namespace DialogueEditor.Editors
                                 InformationManager.DisplayMessage(new InformationMessage(
                                     new TextObject("{=DE_invalid_day}一年中的天数必须在1到84之间！").ToString(),
                                     Colors.Red));
+                                ShowConditionTypeMenu(onComplete);
                                 return;
                             }
                         }

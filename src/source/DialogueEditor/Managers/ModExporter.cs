@@ -71,6 +71,15 @@ namespace DialogueEditor.Managers
             string modDirectory = Path.Combine(BasePath.Name, "Modules", modName);
             if (Directory.Exists(modDirectory))
             {
+                // 只覆盖本编辑器导出过的模组（SubModule.xml 中 MakeTool 为 DialogueEditor），编辑器自身与其它模组不删除
+                string subModulePath = Path.Combine(modDirectory, SubModuleXml);
+                var subModule = new XmlDocument();
+                if (File.Exists(subModulePath)) subModule.Load(subModulePath);
+                if (subModule.SelectSingleNode("Module/MakeTool/@value")?.Value != "DialogueEditor")
+                {
+                    throw new IOException(new TextObject("{=DE_mod_exists}已有同名模组 {MODNAME}，它不是由对话编辑器导出的，不会被覆盖。")
+                        .SetTextVariable("MODNAME", modName).ToString());
+                }
                 Directory.Delete(modDirectory, true);
             }
 
