@@ -46,7 +46,7 @@ namespace DialogueEditor.Conditions
             { "AddFocusPoint", CreateAddFocusPointConsequence },
             { "ChangeClanRenown", CreateChangeClanRenownConsequence },
             { "AddTroopToParty", CreateAddTroopToPartyConsequence },
-            { "RemoveTroopFromParty", RemoveTroopFromPartyConsequence },
+            { "RemoveTroopFromParty", CreateRemoveTroopFromPartyConsequence },
             { "ChangeSettlementOwner", CreateChangeSettlementOwnerConsequence },
             { "UnlockPerk", CreateUnlockPerkConsequence },
             { "KillFactionLord", CreateKillFactionLordConsequence },
@@ -392,7 +392,7 @@ namespace DialogueEditor.Conditions
             };
         }
 
-        private static ConversationSentence.OnConsequenceDelegate RemoveTroopFromPartyConsequence(string value)
+        private static ConversationSentence.OnConsequenceDelegate CreateRemoveTroopFromPartyConsequence(string value)
         {
             if (string.IsNullOrEmpty(value))
             {
@@ -599,7 +599,6 @@ namespace DialogueEditor.Conditions
                     _ => Enumerable.Empty<Settlement>()
                 };
 
-                int count = 0;
                 foreach (var settlement in settlements)
                 {
                     if (settlement.OwnerClan != clan)

@@ -377,7 +377,7 @@ namespace DialogueEditor.Editors
                 RightPartyName = new TextObject("{=DE_required_troops}所需部队"),
 
                 TroopTransferableDelegate = TroopTransferableDelegate,
-                PartyPresentationDoneButtonDelegate = new PartyPresentationDoneButtonDelegate(ProcessTroopCondition),
+                PartyPresentationDoneButtonDelegate = ProcessTroopCondition,
                 PartyPresentationDoneButtonConditionDelegate = null,
                 PartyPresentationCancelButtonActivateDelegate = null,
                 PartyPresentationCancelButtonDelegate = () => _currentInstance?.ShowConditionTypeMenu(_onCompleteCallback),
@@ -393,9 +393,9 @@ namespace DialogueEditor.Editors
                 AccompanyingTransferState = PartyScreenLogic.TransferState.NotTransferable,
             });
 
-            PartyState instance = Game.Current.GameStateManager.CreateState<PartyState>();
-            instance.InitializeLogic(PartyScreenManager.PartyScreenLogic);
-            Game.Current.GameStateManager.PushState(instance);
+            PartyState partyScreenState = Game.Current.GameStateManager.CreateState<PartyState>();
+            partyScreenState.InitializeLogic(PartyScreenManager.PartyScreenLogic);
+            Game.Current.GameStateManager.PushState(partyScreenState);
         }
 
         // 获取玩家已选择的部队条件
@@ -1367,10 +1367,9 @@ namespace DialogueEditor.Editors
                     inputPrompt = "输入条件值"; break;
             }
 
-            string title = new TextObject("{=DE_enter_condition}输入条件值").ToString();
             InformationManager.ShowTextInquiry(
                 new TextInquiryData(
-                    title,
+                    new TextObject("{=DE_enter_condition}输入条件值").ToString(),
                     inputPrompt,
                     true,
                     false,
@@ -1396,7 +1395,7 @@ namespace DialogueEditor.Editors
                                 ShowConditionTypeMenu(onComplete);
                                 return;
                             }
-                            if (conditionType == "DayOfYear" && (intValue < 1 || intValue > 84))
+                            if (conditionType == "DayOfYear" && (intValue < 1 || intValue > CampaignTime.DaysInYear))
                             {
                                 InformationManager.DisplayMessage(new InformationMessage(
                                     new TextObject("{=DE_invalid_day}一年中的天数必须在1到84之间！").ToString(),

@@ -583,11 +583,7 @@ namespace DialogueEditor.Editors
             {
                 var availableHeroes = Hero.AllAliveHeroes
                     .Where(h => !h.IsHumanPlayerCharacter && h.Clan != Clan.PlayerClan && h.Clan != null && !h.IsChild && !h.IsPrisoner && h.IsAlive)
-                    .Select(h =>
-                    {
-                        var heroId = h.StringId;
-                        return new InquiryElement(heroId, $"{h.Name} ({h.Clan?.Name.ToString() ?? "无家族"}) - {(h.Clan?.Leader == h ? "领袖" : "成员")}", new ImageIdentifier(CharacterCode.CreateFrom(h.CharacterObject)));
-                    })
+                    .Select(h => new InquiryElement(h.StringId, $"{h.Name} ({h.Clan?.Name.ToString() ?? "无家族"}) - {(h.Clan?.Leader == h ? "领袖" : "成员")}", new ImageIdentifier(CharacterCode.CreateFrom(h.CharacterObject))))
                     .OrderBy(h => h.Title)
                     .ToList();
                 if (!availableHeroes.Any())
@@ -690,7 +686,7 @@ namespace DialogueEditor.Editors
                             // 验证数字类型的后果
                             if (consequenceType == "ChangeRelation")
                             {
-                                if (!int.TryParse(value, out int pp))
+                                if (!int.TryParse(value, out _))
                                 {
                                     InformationManager.DisplayMessage(new InformationMessage(new TextObject("{=DE_invalid_number}请输入有效的数字！").ToString(), Colors.Red));
                                     ShowConsequenceTypeMenu(onComplete);
@@ -752,7 +748,7 @@ namespace DialogueEditor.Editors
             {
                 LeftOwnerParty = null,
                 RightOwnerParty = null,
-                // 1. LeftPartyRoster (使用方式: 可用部队) - 显示所有部队
+                // LeftPartyRoster (使用方式: 可用部队) - 显示所有部队
                 LeftMemberRoster = GetFullTroopRoster(),
                 LeftPrisonerRoster = TroopRoster.CreateDummyTroopRoster(),
 

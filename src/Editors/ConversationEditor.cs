@@ -221,7 +221,6 @@ namespace DialogueEditor.Editors
                 isPlayerLine ? "{=DE_player_line_added}玩家对话已添加：{TEXT}" : "{=DE_npc_line_added}NPC回复已添加：{TEXT}",
                 ("TEXT", text));
             ShowDebugMessage();
-            return;
         }
 
         // 打开条件编辑器
@@ -429,14 +428,12 @@ namespace DialogueEditor.Editors
             }
             else
             {
-                var newList = currentLine.Id.StartsWith("player_")
+                return (currentLine.Id.StartsWith("player_")
                     ? _currentConversation.NpcLines
                             .Select(l => new InquiryElement(l, $"{l.Text}（NPC回复）"))
                     : _currentConversation.PlayerLines
-                            .Select(l => new InquiryElement(l, $"{l.Text}（玩家对话）"));
-
-
-                return newList.ToList();
+                            .Select(l => new InquiryElement(l, $"{l.Text}（玩家对话）")))
+                    .ToList();
             }
 
         }
