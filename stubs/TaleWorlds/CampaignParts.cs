@@ -444,24 +444,3 @@ namespace TaleWorlds.CampaignSystem.Extensions
     }
 }
 
-// 以下三个命名空间被 mod 引用但未调用其中任何成员，各放一个空类型使引用成立
-namespace TaleWorlds.CampaignSystem.Inventory
-{
-    public static class InventoryManager
-    {
-    }
-}
-
-namespace TaleWorlds.CampaignSystem.LinQuick
-{
-    public static class LinQuick
-    {
-    }
-}
-
-namespace Helpers
-{
-    public static class HeroHelper
-    {
-    }
-}
