@@ -702,7 +702,10 @@ namespace DialogueEditor.Conditions
                         MobileParty originalParty = hero.PartyBelongedTo;
                         if (originalParty.IsActive && !originalParty.IsMainParty)
                         {
-                            originalParty.RemoveParty(); // 移除原始队伍
+                            if (originalParty.LeaderHero == hero)
+                                originalParty.RemoveParty(); // 领袖：移除原始队伍
+                            else
+                                originalParty.Party.AddMember(hero.CharacterObject, -1); // 成员：只离开原始队伍
                         }
                     }
 

@@ -129,7 +129,7 @@ namespace DialogueEditor.Editors
                             ConfigureCondition(selectedOption, onComplete);
                         }
                     },
-                    null,
+                    _ => onComplete?.Invoke(),
                     "",
                     true
                 ),

@@ -310,7 +310,7 @@ namespace DialogueEditor.Editors
                                         InformationManager.DisplayMessage(new InformationMessage(new TextObject("{=DE_consequence_added}已添加后果：ChangeSettlementOwner = {SETTLEMENT} to {CLAN}").SetTextVariable("SETTLEMENT", settlementId).SetTextVariable("CLAN", clanId).ToString(), Colors.Green));
                                         ShowConsequenceTypeMenu(onComplete);
                                     },
-                                    null,
+                                    _ => ShowConsequenceTypeMenu(onComplete),
                                     "",
                                     true));
                         },

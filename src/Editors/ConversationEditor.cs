@@ -132,7 +132,7 @@ namespace DialogueEditor.Editors
             {
                 try
                 {
-                    using (var stream = new FileStream(file, FileMode.Open))
+                    using (var stream = new FileStream(file, FileMode.Open, FileAccess.Read))
                     {
                         var serializer = new XmlSerializer(typeof(XmlModel.Conversations));
                         var conversationList = (XmlModel.Conversations)serializer.Deserialize(stream);
@@ -492,7 +492,7 @@ namespace DialogueEditor.Editors
                 });
         }
 
-        private void LinkNextLine(ConversationLine selectedLine, List<InquiryElement> lines, bool isGlobalMode)
+        private void LinkNextLine(ConversationLine selectedLine, List<InquiryElement> lines, bool isGlobalMode, bool keepLinks = false)
         {
             var isPlayerLine = selectedLine.Id.StartsWith("player_");
             var linkedLineIds = _currentConversation.PlayerLines.Concat(_currentConversation.NpcLines)
@@ -538,17 +538,17 @@ namespace DialogueEditor.Editors
                 {
                     var lineType = selectedLine.Id.StartsWith("npc_") ? "NPC回复" : "玩家对话";
 
-                    // 清空现有连接和终止方式，确保单次连接
-                    selectedLine.Next.Clear();
-                    selectedLine.EndType = null;
-
                     // 验证选项合法性
                     if (!nextSelected.Any())
                     {
                         ShowErrorMessage("{=DE_no_selection}必须选择至少一个下一句或终止方式！");
-                        LinkNextLine(selectedLine, GetAvailableLines(selectedLine), isGlobalMode);
+                        LinkNextLine(selectedLine, GetAvailableLines(selectedLine), isGlobalMode, keepLinks);
                         return;
                     }
+
+                    // 清空终止方式；首次选择替换原有连接，NPC回复继续选择时逐次添加
+                    if (!keepLinks) selectedLine.Next.Clear();
+                    selectedLine.EndType = null;
 
                     var selectedLines = nextSelected
                         .Where(i => i.Identifier is ConversationLine)
@@ -565,6 +565,7 @@ namespace DialogueEditor.Editors
                             return;
                         }
                         // 设置终止方式
+                        selectedLine.Next.Clear();
                         selectedLine.EndType = endType;
                         _linkedLineIds.Add(selectedLine.Id);
                         ShowSuccessMessage("{=DE_end_set}{LineType}终止方式已设置为：{END_TYPE}", ("LineType", lineType), ("END_TYPE", endType));
@@ -605,7 +606,7 @@ namespace DialogueEditor.Editors
                     // 非全局模式下，NPC回复继续打开连接选择
                     else if (!isPlayerLine)
                     {
-                        LinkNextLine(selectedLine, GetAvailableLines(selectedLine), isGlobalMode: false);
+                        LinkNextLine(selectedLine, GetAvailableLines(selectedLine), isGlobalMode: false, keepLinks: true);
                     }
                 },
                 _ =>

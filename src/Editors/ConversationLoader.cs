@@ -23,7 +23,7 @@ namespace DialogueEditor.Editors
                 try
                 {
                     XmlSerializer serializer = new XmlSerializer(typeof(Conversations));
-                    using (FileStream stream = new FileStream(file, FileMode.Open))
+                    using (FileStream stream = new FileStream(file, FileMode.Open, FileAccess.Read))
                     {
                         Conversations conversations = (Conversations)serializer.Deserialize(stream);
                         LoadedConversations.AddRange(conversations.ConversationList);

@@ -130,42 +130,36 @@ namespace DialogueEditor.Registers
                 }
 
                 // 检查这个ID是否被NPC对话引用
-                string lineInputToken = inputToken;
                 string outputToken = GetOutputToken(playerLine, conversation);
 
-                // 先检查这个对话ID是否被引用过
-                foreach (var kvp in npcNextMap)
+                // 先检查这个对话ID是否被引用过：在每个引用它的NPC对话之后各注册一次
+                var lineInputTokens = npcNextMap.Where(kvp => kvp.Value.Contains(playerLine.Id)).Select(kvp => kvp.Key + "_next").DefaultIfEmpty(inputToken);
+                foreach (var lineInputToken in lineInputTokens)
                 {
-                    if (kvp.Value.Contains(playerLine.Id))
+                    if (ModHelper.IsDialogueEditor())
                     {
-                        lineInputToken = kvp.Key + "_next"; 
-                        break;
+                        InformationManager.DisplayMessage(new InformationMessage(
+                            new TextObject("注册玩家对话: ID={ID}, Input={INPUT}, Output={OUTPUT}, Text={TEXT}")
+                                .SetTextVariable("ID", playerLine.Id)
+                                .SetTextVariable("INPUT", lineInputToken)
+                                .SetTextVariable("OUTPUT", outputToken)
+                                .SetTextVariable("TEXT", playerLine.Text)
+                                .ToString(),
+                            Colors.Green));
                     }
-                }
-
-                if (ModHelper.IsDialogueEditor())
-                {
-                    InformationManager.DisplayMessage(new InformationMessage(
-                        new TextObject("注册玩家对话: ID={ID}, Input={INPUT}, Output={OUTPUT}, Text={TEXT}")
-                            .SetTextVariable("ID", playerLine.Id)
-                            .SetTextVariable("INPUT", lineInputToken)
-                            .SetTextVariable("OUTPUT", outputToken)
-                            .SetTextVariable("TEXT", playerLine.Text)
-                            .ToString(),
-                        Colors.Green));
-                }
                 
-                starter.AddPlayerLine(
-                    playerLine.Id,
-                    lineInputToken,
-                    outputToken,
-                    playerLine.Text,
-                    () => playerLine.Conditions.All(c => c.IsSatisfied(Hero.OneToOneConversationHero)),
-                    GetCombinedConsequenceDelegate(playerLine.Consequences),
-                    conversation.Priority,
-                    null,
-                    null
-                );
+                    starter.AddPlayerLine(
+                        playerLine.Id,
+                        lineInputToken,
+                        outputToken,
+                        playerLine.Text,
+                        () => playerLine.Conditions.All(c => c.IsSatisfied(Hero.OneToOneConversationHero)),
+                        GetCombinedConsequenceDelegate(playerLine.Consequences),
+                        conversation.Priority,
+                        null,
+                        null
+                    );
+                }
             }
         }
         

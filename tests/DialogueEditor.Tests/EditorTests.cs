@@ -81,7 +81,7 @@ namespace DialogueEditor.Tests
             }, game.Saved("Condition"));
         }
 
-        // 输入被拒后回到类型菜单，可继续设置
+        // 输入被拒或取消后回到类型菜单，可继续设置
         [Theory]
         [InlineData("设置条件", "最低年龄", "abc", "值必须为整数！")]
         [InlineData("设置条件", "一年中的第几天", "85", "一年中的天数必须在1到84之间！")]
@@ -95,7 +95,8 @@ namespace DialogueEditor.Tests
         [InlineData("设置后果", "增加技能经验>魅力", "0", "经验值必须为正数！")]
         [InlineData("设置后果", "赠送高价值物品", "0", "物品价值必须为正数！")]
         [InlineData("设置后果", "自定义消息", "", "后果值不能为空！")]
-        public void TypedValuesAreCheckedAndTheTypeMenuComesBack(string editor, string picks, string value, string message)
+        [InlineData("设置后果", "更改定居点所有者>西沃城堡", "cancel", "")]
+        public void RefusedOrCancelledValuesBringTheTypeMenuBack(string editor, string picks, string value, string message)
         {
             using var game = NewConversation("你好");
             game.Pick(editor);
@@ -162,18 +163,23 @@ namespace DialogueEditor.Tests
         }
 
         [Fact]
-        public void SingleLinkingLinksOneLineAndResetClearsAllLinks()
+        public void SingleLinkingAddsLinksToAnNpcReplyUntilCancelledAndResetClearsAllLinks()
         {
-            using var game = NewConversation("你好", "NPC:欢迎");
+            using var game = NewConversation("你好", "NPC:欢迎", "再见");
             game.Pick("连接对话");
             game.Pick("单行连接模式（逐行连接）");
             game.Pick("欢迎（NPC回复）");
-            game.Pick("结束对话（关闭窗口）");
+            game.Pick("你好（玩家对话）");
+            game.Pick("再见（玩家对话）");
+            // 空选被拒，已连接的两句都留着，不再列出
+            string output = game.Type("");
+            Assert.Contains("必须选择至少一个下一句或终止方式！", output);
+            Assert.DoesNotContain("（玩家对话）", output);
             game.Type("cancel");
-            Assert.Contains("选择连接方式。当前有 1 条未连接对话行。", game.Pick("连接对话"));
+            Assert.Contains("选择连接方式。当前有 2 条未连接对话行。", game.Pick("连接对话"));
 
             game.Pick("重置所有连接");
-            Assert.Contains("选择连接方式。当前有 2 条未连接对话行。", game.Pick("连接对话"));
+            Assert.Contains("选择连接方式。当前有 3 条未连接对话行。", game.Pick("连接对话"));
         }
 
         [Fact]
@@ -196,6 +202,7 @@ namespace DialogueEditor.Tests
             game.Pick("编辑对话");
             game.Pick("你好（玩家对话）");
             Assert.Contains("== 输入：编辑玩家对话内容 ==", game.Pick("编辑对话内容")); game.Type("您好");
+            game.Pick("编辑条件"); Assert.Contains("== 选择：编辑选项 ==", game.Type("cancel"));
             game.Pick("编辑条件"); game.Pick("是否为白天"); game.Pick("白天"); game.Pick("完成设置");
             game.Pick("编辑后果"); game.Pick("自定义消息"); game.Type("谢谢"); game.Pick("完成设置");
             game.Pick("完成编辑");

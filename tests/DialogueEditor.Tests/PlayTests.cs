@@ -59,6 +59,18 @@ namespace DialogueEditor.Tests
         }
 
         [Fact]
+        public void APlayerLineAfterTwoNpcRepliesFollowsEachOfThem()
+        {
+            using var game = new GameSession();
+            game.WriteConversation("conv_b", "normal", "P|问路||None|npc_a", "P|问价||None|npc_b",
+                "N|npc_a||None|谢谢", "N|npc_b||None|谢谢", "P|谢谢||None|close_window");
+            game.Start();
+            game.Type("talk lord_lucon");
+
+            Assert.Equal(new[] { "谢谢" }, Offered(game.Type("2")));
+        }
+
+        [Fact]
         public void APrisonerConversationPlaysOnlyAtTheDefeatedLordToken()
         {
             using var game = new GameSession();
@@ -134,8 +146,11 @@ namespace DialogueEditor.Tests
         {
             using var game = new GameSession();
             game.WriteConversation("conv_w", "normal", "P|天下大乱||ChangeSettlementOwner=castle_empire:player_clan;TransferSettlementsBulk=Village:clan_mercenaries;" +
-                "KillLord=lord_marcus;KillFactionLord=sturgia;MakeLordLeader=lady_ira;MakeLordNoble=empire:sturgia;JoinPlayerClan=lady_sora|close_window");
+                "KillLord=lord_marcus;KillFactionLord=sturgia;MakeLordLeader=lady_ira;MakeLordNoble=empire:sturgia;JoinPlayerClan=lady_sora;JoinPlayerClan=wanderer_bard|close_window");
             game.Start();
+            // 吟游诗人是卢孔部队的成员而非领袖：加入玩家家族时只有他离开，部队留下
+            var luconParty = GameSession.Hero("lord_lucon").PartyBelongedTo;
+            luconParty.AddElementToMemberRoster(GameSession.Hero("wanderer_bard").CharacterObject, 1);
             game.Type("talk lord_lucon", "1");
 
             Assert.Contains("西沃城堡（castle_empire）：所有者 玩家家族", game.Type("settlement castle_empire"));
@@ -145,6 +160,8 @@ namespace DialogueEditor.Tests
             Assert.Contains("卢孔家族（clan_lucon）：领袖 艾拉，王国 斯特吉亚", game.Type("clan clan_lucon"));
             var sora = GameSession.Hero("lady_sora");
             Assert.Equal((Clan.PlayerClan, GameSession.Hero("main_hero").PartyBelongedTo), (sora.Clan, sora.PartyBelongedTo));
+            Assert.Equal(GameSession.Hero("main_hero").PartyBelongedTo, GameSession.Hero("wanderer_bard").PartyBelongedTo);
+            Assert.Equal((luconParty, 0), (GameSession.Hero("lord_lucon").PartyBelongedTo, luconParty.MemberRoster.GetTroopCount(GameSession.Hero("wanderer_bard").CharacterObject)));
         }
 
         [Fact]
